@@ -76,7 +76,7 @@ namespace RedSeaGen
                     parent_dir = copied_dir_list[i];
                     parent_dir += "/";
                     parent_dir = parent_dir.Replace(@"//", "/");
-                    if (dir_files[j].IndexOf(parent_dir) != -1 && dir_files[j] != copied_dir_list[i] && files_sorted.IndexOf(dir_files[j]) == -1)
+                    if (dir_files[j].IndexOf(parent_dir) == 0 && dir_files[j] != copied_dir_list[i] && files_sorted.IndexOf(dir_files[j]) == -1)
                     {
                         var file_temp_inst = new Dictionary<string, dynamic>();
                         file_temp_inst["filename"] = dir_files[j].Substring(dir_files[j].LastIndexOf("/") + 1);
