@@ -210,7 +210,7 @@ namespace RedSeaGen
                         out_iso.WriteByte((byte)8);
 
                     Byte[] filename_bytes = Encoding.ASCII.GetBytes(cur_file["filename"]);
-                    for (int byte_w = 0; byte_w < filename_bytes.Length; byte_w++)
+                    for (int byte_w = 0; byte_w < Math.Min(filename_bytes.Length, 37); byte_w++) // 38-byte name field, the last byte its terminator
                     {
                         out_iso.WriteByte(filename_bytes[byte_w]);
                     }
@@ -236,7 +236,7 @@ namespace RedSeaGen
                     if ((cur_file["st_mode"] & 40000) != 64)
                     {
                         out_iso.Seek(cur_file["clus"] * 512, SeekOrigin.Begin);
-                        using (var in_file = new BinaryReader(File.Open((in_dir_path + value + "/" + cur_file["filename"]).Replace("//", @"/").Replace("/", Path.DirectorySeparatorChar.ToString()), FileMode.Open)))
+                        using (var in_file = new BinaryReader(File.Open((in_dir_path + value + "/" + cur_file["filename"]).Replace("//", @"/").Replace("/", Path.DirectorySeparatorChar.ToString()), FileMode.Open, FileAccess.Read, FileShare.Read)))
                         {
                             for (int byte_r = 0; byte_r < cur_file["st_size"]; byte_r++)
                                 out_iso.WriteByte(in_file.ReadByte());

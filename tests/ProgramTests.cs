@@ -52,8 +52,12 @@ namespace RedSeaGen.Tests
             File.WriteAllBytes(Path.Combine(input, "Packed.Z"), new byte[] { 1, 2, 3 });
             File.WriteAllText(Path.Combine(input, "a", "x", "f.txt"), "f under /a/x");
             File.WriteAllText(Path.Combine(input, "x", "g.txt"), "g under /x");
+            string long_name = "A_file_name_longer_than_the_38_byte_name_field.DD";
+            File.WriteAllText(Path.Combine(input, long_name), "long name");
 
-            Run(input, image_path);
+            // Another program reads Root.DD meanwhile.
+            using (File.Open(Path.Combine(input, "Root.DD"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Run(input, image_path);
             byte[] image = File.ReadAllBytes(image_path);
 
             Assert.Equal(0x88, image[45059]);
@@ -71,6 +75,8 @@ namespace RedSeaGen.Tests
             Assert.Equal(0x0C, image[packed + 1]);
             Assert.Equal(0x08, image[root_file + 1]);
             Assert.Equal(0x08, image[inner + 1]);
+            // A long name keeps 37 bytes and its terminator.
+            Assert.Equal("long name", Encoding.ASCII.GetString(Contents(image, Entry(image, 90, long_name[..37]))));
 
             // /x sorts before /a/x, yet each folder holds its own file.
             long a_x = Clus(image, Entry(image, Clus(image, Entry(image, 90, "a")), "x"));
