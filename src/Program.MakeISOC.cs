@@ -15,7 +15,7 @@ namespace RedSeaGen
             Byte[] iso9660_boot_blk = System.Convert.FromBase64String(ISO9660_BOOT_BLK);
 
             int i = 0, j = 0;
-            long sum_bytes = 0, cur_clu = 0;
+            long cur_clu = 0;
             int k = 0;
 
             long sector_addr = 0;
@@ -108,7 +108,6 @@ namespace RedSeaGen
                 }
             }
 
-            sum_bytes = 0;
             cur_clu = 90;
             var sorted_keys = map.Keys.ToList();
             sorted_keys.Sort();
@@ -116,7 +115,6 @@ namespace RedSeaGen
             {
                 entry_count = 1 + map[value]["files"].Count;
                 bytes_in_sector = 512 * (1 + entry_count * 64 / 512);
-                sum_bytes += bytes_in_sector;
 
                 map[value]["clus"] = cur_clu;
 
@@ -137,9 +135,7 @@ namespace RedSeaGen
                 }
             }
 
-            var sorted_map = map.Keys.ToList();
-            sorted_map.Sort();
-            foreach (var value in sorted_map)
+            foreach (var value in sorted_keys)
             {
                 for (k = 0; k < map[value]["files"].Count; k++)
                 {
@@ -155,9 +151,7 @@ namespace RedSeaGen
                 }
             }
 
-            var tmp_map = map.Keys.ToList();
-            tmp_map.Sort();
-            foreach (var value in tmp_map)
+            foreach (var value in sorted_keys)
             {
                 for (k = 0; k < map[value]["files"].Count; k++)
                 {
@@ -174,9 +168,7 @@ namespace RedSeaGen
                 }
             }
 
-            var tmp_map2 = map.Keys.ToList();
-            tmp_map2.Sort();
-            foreach (var value in tmp_map2)
+            foreach (var value in sorted_keys)
             {
                 for (k = 0; k < map[value]["files"].Count; k++)
                 {
