@@ -192,14 +192,14 @@ namespace RedSeaGen
                 {
                     out_iso.Seek(sector_addr, SeekOrigin.Begin);
                     if (((int)cur_file["st_mode"] & 40000) == 64)
-                        out_iso.WriteByte((byte)16);
+                        out_iso.WriteByte(16);
                     else
-                        out_iso.WriteByte((byte)32);
+                        out_iso.WriteByte(32);
 
                     if (((string)cur_file["filename"]).EndsWith(".Z"))
-                        out_iso.WriteByte((byte)12);
+                        out_iso.WriteByte(12);
                     else
-                        out_iso.WriteByte((byte)8);
+                        out_iso.WriteByte(8);
 
                     Byte[] filename_bytes = Encoding.ASCII.GetBytes(cur_file["filename"]);
                     for (int byte_w = 0; byte_w < Math.Min(filename_bytes.Length, 37); byte_w++) // 38-byte name field, the last byte its terminator
@@ -208,22 +208,22 @@ namespace RedSeaGen
                     }
 
                     out_iso.Seek(sector_addr + 40, SeekOrigin.Begin);
-                    Byte[] clus_bytes = BitConverter.GetBytes((long)cur_file["clus"]);
+                    Byte[] field_bytes = BitConverter.GetBytes((long)cur_file["clus"]);
 
                     for (long byte_w = 0; byte_w < 8; byte_w++)
-                        out_iso.WriteByte(clus_bytes[byte_w]);
+                        out_iso.WriteByte(field_bytes[byte_w]);
 
                     out_iso.Seek(sector_addr + 48, SeekOrigin.Begin);
-                    clus_bytes = BitConverter.GetBytes((long)cur_file["st_size"]);
+                    field_bytes = BitConverter.GetBytes((long)cur_file["st_size"]);
 
                     for (long byte_w = 0; byte_w < 8; byte_w++)
-                        out_iso.WriteByte(clus_bytes[byte_w]);
+                        out_iso.WriteByte(field_bytes[byte_w]);
 
                     out_iso.Seek(sector_addr + 56, SeekOrigin.Begin);
-                    clus_bytes = Unix2CDate(cur_file["st_mtime"]);
+                    field_bytes = Unix2CDate(cur_file["st_mtime"]);
 
                     for (long byte_w = 0; byte_w < 8; byte_w++)
-                        out_iso.WriteByte(clus_bytes[byte_w]);
+                        out_iso.WriteByte(field_bytes[byte_w]);
 
                     if ((cur_file["st_mode"] & 40000) != 64)
                     {
